@@ -1,0 +1,17 @@
+using System.Windows.Forms;
+using System.Web.Script.Serialization;
+using Microsoft.Web.WebView2.Core;
+
+namespace Rensavia {
+    /// <summary>
+    /// Result of a sign-in, where the string fields are empty rather than null when not filled in.
+    /// </summary>
+    public class SsoResult {
+        public bool Ok;
+        public string Error = "";
+        public string Tenant = "";
+        public string Oid = "";
+        public string Upn = "";
+        public string Name = "";
+    }
+}
