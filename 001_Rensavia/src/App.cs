@@ -68,6 +68,8 @@ namespace Rensavia
 
                 var mainWindow = new MainView(settings, connect, openFile);
                 app.MainWindow = mainWindow.Window;
+                // Closing MainView's window (or quitting from the lock) ends the app.
+                app.ShutdownMode = ShutdownMode.OnMainWindowClose;
                 return app.Run(mainWindow.Window);
             }
             catch (Exception exW) { Log.Write("Startup: " + exW); MessageBox.Show(exW.ToString(), "RENSAVIA failed to start", MessageBoxButton.OK, MessageBoxImage.Error); return 1; }
