@@ -39,7 +39,7 @@ namespace Rensavia
     // Replaces MessageBox everywhere, in the app's own style.
     public static class Msg
     {
-        public static bool Show(Window owner, string title, string text, bool confirm, string okText = "OK")
+        public static bool Show(Window owner, string title, string text, bool confirm = false, string okText = "OK")
         {
             var w = Ui.LoadWindow("Message.xaml");
             // This stays false when the window is closed by X, Cancel or Escape.

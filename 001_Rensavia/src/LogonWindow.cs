@@ -215,7 +215,7 @@ namespace Rensavia
                     "You can set up RENSAVIA again with a new PIN and password.\n\n" +
                     "For safety this removes every password RENSAVIA saved in Credential Manager. " +
                     "Your connections, folders and history stay; you'll enter the passwords again on next connect.",
-                    primary: true, primaryText: "RESET")) return;
+                    true, "RESET")) return;
                 // Clears saved credentials before reporting Reset; the message tells the user
                 // connections and history remain.
                 AppLock.ResetEverything();

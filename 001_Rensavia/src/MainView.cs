@@ -1133,7 +1133,7 @@ namespace Rensavia
                 string pass = adHoc ? null : Creds.Read(c.Id);
                 if (pass == null)
                 {
-                    var r = PromptDialog.Show(Window, c.Address, c.UserName, allowRemember: !adHoc);
+                    var r = PromptDialog.Show(Window, c.Address, c.UserName, canRemember: !adHoc);
                     if (r == null) return false;
                     user = r.User; pass = r.Password;
                     if (r.Remember)
@@ -1186,7 +1186,7 @@ namespace Rensavia
         {
             if (s is RdpSession && s.Password == null)
             {
-                var r = PromptDialog.Show(Window, s.Conn.Address, s.User, allowRemember: false);  // keep the typed password out of Credential Manager
+                var r = PromptDialog.Show(Window, s.Conn.Address, s.User, canRemember: false);  // keep the typed password out of Credential Manager
                 if (r == null) return;
                 s.User = r.User; s.Password = r.Password;
             }

@@ -133,7 +133,7 @@ namespace Rensavia
             SsoResult result;
             try
             {
-                result = await MicrosoftSignIn.SignIn(tenant, client, forcePrompt);
+                result = await MicrosoftSignIn.SignIn(tenant, client, forcePrompt, null, System.Threading.CancellationToken.None);
             }
             finally
             {
