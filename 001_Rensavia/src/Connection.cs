@@ -56,14 +56,16 @@ namespace Rensavia
         {
             get
             {
-                string h = Host.Contains(":") ? "[" + Host + "]" : Host;
-                return Port == DefaultPort ? h : h + ":" + Port;
+                return Port == DefaultPort ? UrlHost : UrlHost + ":" + Port;
             }
         }
 
+        // An IPv6 address goes in brackets wherever a port may follow it.
+        string UrlHost => Host.Contains(":") ? "[" + Host + "]" : Host;
+
         [ScriptIgnore] public string TypeLabel => IsSsh ? "SSH" : IsProxmox ? "PVE" : IsHyperV ? "HV" : "RDP";
         [ScriptIgnore] public string Glyph => GlyphFor(Protocol);
-        [ScriptIgnore] public string WebUrl => "https://" + (Host.Contains(":") ? "[" + Host + "]" : Host) + ":" + WebPort + "/";
+        [ScriptIgnore] public string WebUrl => "https://" + UrlHost + ":" + WebPort + "/";
         // The gateway's own password is saved apart from the connection's.
         [ScriptIgnore] public string GatewayCredId => Id + "-gw";
 
@@ -119,6 +121,8 @@ namespace Rensavia
     /// <summary>The synced library file, written whole on every change.</summary>
     public static class Store
     {
+        // A large library is still one file.
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         // The file's time when this process last read or wrote it.
         static DateTime seen;
 
@@ -129,14 +133,14 @@ namespace Rensavia
             {
                 if (!File.Exists(path)) return new List<Connection>();
                 seen = File.GetLastWriteTimeUtc(path);
-                return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<List<Connection>>(File.ReadAllText(path)) ?? new List<Connection>();
+                return Json.Deserialize<List<Connection>>(File.ReadAllText(path)) ?? new List<Connection>();
             }
             catch (Exception ex) { Log.Write("Connections load: " + ex.Message); return new List<Connection>(); }
         }
 
         public static void Save(List<Connection> connections)
         {
-            WriteAtomic(Paths.Connections, new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(connections));
+            WriteAtomic(Paths.Connections, Json.Serialize(connections));
             seen = File.GetLastWriteTimeUtc(Paths.Connections);
         }
 
