@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
@@ -269,9 +270,9 @@ namespace Rensavia
                     Msg.Show(w, "Host", "Enter a hostname or IP address.", false);
                     txtHost.Focus(); return;
                 }
-                // An address with a port written into it ("web.host.tld:2222")
-                // sets the field, exactly as it was typed.
-                if (raw.Contains(":") && !raw.StartsWith("[") || (raw.StartsWith("[") && raw.Contains("]:")))
+                // An address with a port written into it ("web.host.tld:2222", "[v6]:2222")
+                // sets the field, exactly as it was typed; a bare IPv6 address carries none.
+                if (raw.Count(ch => ch == ':') == 1 && !raw.StartsWith("[") || (raw.StartsWith("[") && raw.Contains("]:")))
                     txtPort.Text = ipPort.ToString();
                 // This is checked after the address, so a port taken from the host field is
                 // range-checked as well.
