@@ -342,12 +342,12 @@ namespace Rensavia
             // Load re-reads the saved profile, so the header, initials and fields show what was
             // actually stored.
             Load();
-            // The label is fetched again after Load; Load cleared its text, and "Saved." must be
-            // set after that.
+            main.ProfileChanged();
+            // The label is fetched again after Load and ProfileChanged; both clear its text, and
+            // "Saved." must be set after them.
             msg = F<TextBlock>("LblProfileMsg");
             msg.SetResourceReference(TextBlock.ForegroundProperty, "OkText");
             msg.Text = "Saved.";
-            main.ProfileChanged();
         }
 
         private void Reset()
