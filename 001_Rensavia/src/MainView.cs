@@ -275,7 +275,8 @@ namespace Rensavia
 
         /// <summary>
         /// Hides the main window until the logon window unlocks it. A reset leads to a fresh setup
-        /// and, if that is cancelled, back to the logon window. Any other outcome closes the app.
+        /// and, if that is cancelled, back to the logon window. Any other outcome closes the app,
+        /// unless the quit prompt is cancelled, which leads back to the logon window too.
         /// </summary>
         internal void LockNow()
         {
@@ -290,10 +291,11 @@ namespace Rensavia
                     continue;
                 }
                 // The window is shown again before Close so that the Closing handler can display
-                // its quit prompt with a visible owner.
+                // its quit prompt with a visible owner. A quit cancelled there goes back to the lock.
                 Window.Show();
                 Window.Close();
-                return;
+                if (!Window.IsVisible) return;
+                Window.Hide();
             }
             Window.Show();
             Window.Activate();
