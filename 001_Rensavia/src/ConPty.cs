@@ -16,11 +16,15 @@ namespace Rensavia
     {
         /// <summary>Raised on a reader thread as the child writes.</summary>
         public event Action<byte[], int> Output;
-        /// <summary>Raised once, on a waiter thread, when the child ends.</summary>
+        /// <summary>Raised once, on a waiter thread, when the child has ended and its last
+        /// output has been raised.</summary>
         public event Action<int> Exited;
 
         IntPtr console, process;
         FileStream input, output;
+        Thread reader;
+        // Guards the console handle, which the waiter thread closes too.
+        readonly object gate = new object();
         volatile bool disposed;
 
         const int EXTENDED_STARTUPINFO_PRESENT = 0x00080000;
@@ -112,10 +116,13 @@ namespace Rensavia
             }
             finally { Marshal.FreeHGlobal(si.lpAttributeList); }
 
-            new Thread(Read) { IsBackground = true, Name = "ConPty output" }.Start();
+            reader = new Thread(Read) { IsBackground = true, Name = "ConPty output" };
+            reader.Start();
             new Thread(Wait) { IsBackground = true, Name = "ConPty exit" }.Start();
         }
 
+        // Reads to the end, after Dispose too: until Windows 11 24H2, ClosePseudoConsole waits
+        // until the console's last output has been read.
         void Read()
         {
             var buf = new byte[8192];
@@ -124,13 +131,14 @@ namespace Rensavia
                 int n;
                 while ((n = output.Read(buf, 0, buf.Length)) > 0)
                 {
-                    if (disposed) return;
+                    if (disposed) continue;
                     var h = Output;
                     if (h != null) h(buf, n);
                 }
             }
-            // The pipe closes under the read when the console is disposed.
-            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException) { }
+            // A broken pipe ends the output as well.
+            catch (IOException) { }
+            finally { output.Dispose(); }
         }
 
         void Wait()
@@ -142,6 +150,9 @@ namespace Rensavia
             // The handle is this thread's to close, once nothing can wait on it any more.
             process = IntPtr.Zero;
             CloseHandle(p);
+            // The console's output ends only when it is closed; Exited comes after its last frame.
+            CloseConsole();
+            reader.Join();
             if (disposed) return;
             var h = Exited;
             if (h != null) h(code);
@@ -159,22 +170,34 @@ namespace Rensavia
 
         public void Resize(int cols, int rows)
         {
-            if (!disposed && console != IntPtr.Zero) ResizePseudoConsole(console, Size(cols, rows));
+            lock (gate)
+            {
+                if (!disposed && console != IntPtr.Zero) ResizePseudoConsole(console, Size(cols, rows));
+            }
         }
 
+        // A disconnect asked for is an ordinary end, so the child ends with code 0.
         public void Kill()
         {
-            if (!disposed && process != IntPtr.Zero) TerminateProcess(process, 1);
+            if (!disposed && process != IntPtr.Zero) TerminateProcess(process, 0);
+        }
+
+        void CloseConsole()
+        {
+            lock (gate)
+            {
+                if (console != IntPtr.Zero) { ClosePseudoConsole(console); console = IntPtr.Zero; }
+            }
         }
 
         public void Dispose()
         {
             if (disposed) return;
             disposed = true;
-            // The console goes first, while the reader still drains its output.
-            if (console != IntPtr.Zero) { ClosePseudoConsole(console); console = IntPtr.Zero; }
+            // The reader drains the console's output to its end and then closes the pipe.
+            CloseConsole();
             if (input != null) input.Dispose();
-            if (output != null) output.Dispose();
+            if (reader == null && output != null) output.Dispose();
         }
     }
 }
