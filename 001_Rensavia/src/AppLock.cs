@@ -138,14 +138,14 @@ namespace Rensavia
                 return pb.GetBytes(32);
         }
 
-        private static void SetSecret(string secret, out string saltB64, out string hashB64)
+        private static void SetSecret(string secret, int iter, out string saltB64, out string hashB64)
         {
             // A fresh random salt on every set, so setting the same PIN twice stores different
             // hashes.
             byte[] salt = new byte[32];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
             saltB64 = Convert.ToBase64String(salt);
-            hashB64 = Convert.ToBase64String(Hash(secret, salt, Iterations));
+            hashB64 = Convert.ToBase64String(Hash(secret, salt, iter));
         }
 
         private static bool Same(string secret, string saltB64, string hashB64, int iter)
@@ -170,8 +170,8 @@ namespace Rensavia
             // A new State starts with all counters at zero and no SSO link, so Create also drops
             // any earlier SSO settings.
             var s = new State();
-            SetSecret(pin, out s.PinSalt, out s.PinHash);
-            SetSecret(password, out s.PwSalt, out s.PwHash);
+            SetSecret(pin, s.Iter, out s.PinSalt, out s.PinHash);
+            SetSecret(password, s.Iter, out s.PwSalt, out s.PwHash);
             Write(s);
         }
 
@@ -179,10 +179,9 @@ namespace Rensavia
         public static void ChangePin(string pin)
         {
             var s = Read() ?? new State();
-            SetSecret(pin, out s.PinSalt, out s.PinHash);
-            // Reset to the current count because both hashes are checked with the single stored
-            // Iter.
-            s.Iter = Iterations;
+            // Hashed with the record's own count, which the unchanged password's hash was made
+            // with, because both hashes are checked with the single stored Iter.
+            SetSecret(pin, s.Iter, out s.PinSalt, out s.PinHash);
             // Only the PIN counter is cleared here; password failures and any wait stay as they
             // were.
             s.PinFails = 0;
@@ -192,8 +191,7 @@ namespace Rensavia
         public static void ChangePassword(string password)
         {
             var s = Read() ?? new State();
-            SetSecret(password, out s.PwSalt, out s.PwHash);
-            s.Iter = Iterations;
+            SetSecret(password, s.Iter, out s.PwSalt, out s.PwHash);
             s.PwFails = 0;
             // A new password also lifts any running wait.
             s.LockedUntilUtc = 0;

@@ -1,4 +1,7 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace Rensavia.Tests
@@ -72,6 +75,27 @@ namespace Rensavia.Tests
 
             AppLock.ChangePassword("Tidal$9x");
             Assert.Equal(TimeSpan.Zero, AppLock.WaitLeft);
+            Assert.Equal(AppLock.Result.Ok, AppLock.VerifyPassword("Tidal$9x"));
+        }
+
+        [Fact]
+        public void ChangingOneSecretKeepsTheOtherOfARecordMadeWithAnEarlierCount()
+        {
+            // A lock record as an earlier version wrote it, hashed with 1,000 iterations.
+            Func<string, string[]> hash = secret =>
+            {
+                byte[] salt = Guid.NewGuid().ToByteArray();
+                using (var pb = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(secret), salt, 1000, HashAlgorithmName.SHA256))
+                    return new[] { Convert.ToBase64String(salt), Convert.ToBase64String(pb.GetBytes(32)) };
+            };
+            string[] pin = hash(Pin), pw = hash(Password);
+            Creds.Save("_lock-test", "RENSAVIA app lock (hashes only)", new JavaScriptSerializer().Serialize(
+                new { Version = 1, Iter = 1000, PinSalt = pin[0], PinHash = pin[1], PwSalt = pw[0], PwHash = pw[1] }));
+
+            AppLock.ChangePin("529174");
+            Assert.Equal(AppLock.Result.Ok, AppLock.VerifyPassword(Password));
+            AppLock.ChangePassword("Tidal$9x");
+            Assert.Equal(AppLock.Result.Ok, AppLock.VerifyPin("529174"));
             Assert.Equal(AppLock.Result.Ok, AppLock.VerifyPassword("Tidal$9x"));
         }
 
