@@ -256,9 +256,12 @@ namespace Rensavia
                 {
                     var stream = client.GetStream();
                     // A connected client that never sends a request can block the read for at most
-                    // 5 s instead of holding the loop until the deadline.
+                    // 5 s instead of holding the loop until the deadline. Such a connection (a
+                    // browser's idle speculative one) is dropped and the loop keeps waiting.
                     stream.ReadTimeout = 5000;
-                    var requestLine = ReadRequestLine(stream);
+                    string requestLine;
+                    try { requestLine = ReadRequestLine(stream); }
+                    catch (IOException) { continue; }
                     var m = Regex.Match(requestLine ?? "", @"^GET (\S+) HTTP");
                     NameValueCollection qs = null;
                     if (m.Success && m.Groups[1].Value.Contains("?"))
