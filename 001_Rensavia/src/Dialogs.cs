@@ -28,11 +28,12 @@ namespace Rensavia
             if (cancel != null) cancel.Click += (s, e) => w.Close();
 
             // The tunnelling event sees keys before the focused control does, so Enter accepts
-            // from any field. Handled keeps the key from reaching that control.
+            // from any field. Handled keeps the key from reaching that control. Enter on Cancel or
+            // Close is left to that button, which closes.
             w.PreviewKeyDown += (s, e) =>
             {
                 if (e.Key == Key.Escape) { w.Close(); e.Handled = true; }
-                else if (e.Key == Key.Return && ok != null) { ok(); e.Handled = true; }
+                else if (e.Key == Key.Return && ok != null && e.OriginalSource != cancel && e.OriginalSource != close) { ok(); e.Handled = true; }
             };
         }
     }
