@@ -103,7 +103,8 @@ namespace Rensavia
                 try { return LoadImage(p); }
                 catch (Exception ex) { Log.Write("Logo load: " + ex.Message); }
             }
-            // Near-black ink in dark and white in light.
+            // Near-black ink in dark and white in light: the logo sits on the DarkCard panel,
+            // which is light in the dark theme and black in the light one.
             var ink = theme == "Dark" ? Color.FromRgb(0x11, 0x11, 0x11) : Colors.White;
             return DefaultLogo(ink);
         }
