@@ -66,7 +66,7 @@ namespace Rensavia
             Installer.SetProcessAppId();
             Window w = Ui.LoadWindow("Setup.xaml");
             TextBlock title = Ui.Find<TextBlock>(w, "LblTitle"), text = Ui.Find<TextBlock>(w, "LblText");
-            CheckBox desktop = Ui.Find<CheckBox>(w, "Chk1"), launch = Ui.Find<CheckBox>(w, "Chk2");
+            CheckBox desktop = Ui.Find<CheckBox>(w, "ChkDesktop"), launch = Ui.Find<CheckBox>(w, "ChkLaunch");
             Button ok = Ui.Find<Button>(w, "BtnOk"), cancel = Ui.Find<Button>(w, "BtnCancel");
             Ui.Find<TextBlock>(w, "LblLocation").Text = Installer.ExePath;
             string installed = Installer.InstalledVersion();
