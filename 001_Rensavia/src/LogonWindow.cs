@@ -37,7 +37,7 @@ namespace Rensavia
             var btnForgot = Ui.Find<Button>(w, "BtnForgot");
 
             Ui.Find<TextBlock>(w, "LblInitials").Text = p.Initials;
-            Ui.Find<TextBlock>(w, "LblVersion").Text = "RENSAVIA 0.7.1";
+            Ui.Find<TextBlock>(w, "LblVersion").Text = "RENSAVIA " + App.Version;
 
             if (owner != null && owner.IsVisible)
             {

@@ -93,7 +93,7 @@ namespace Rensavia
             railList = Ui.Find<Button>(Window, "RailList");
             railTheme = Ui.Find<Button>(Window, "RailTheme");
 
-            Ui.Find<TextBlock>(Window, "LblVersion").Text = "RENSAVIA 0.7.1";
+            Ui.Find<TextBlock>(Window, "LblVersion").Text = "RENSAVIA " + App.Version;
             dash = new Dashboard(Window, this);
             // A saved size is restored only when it is at least 1040 by 600, so a window saved
             // very small (or never saved, as zeros) keeps the size set in the XAML.
