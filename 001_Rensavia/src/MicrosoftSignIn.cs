@@ -68,7 +68,7 @@ namespace Rensavia
             // best-effort — Entra registers http://localhost and sends the port along
             var v4 = new TcpListener(IPAddress.Loopback, 0);
             v4.Start();
-            var port = ((System.Net.IPEndPoint)v4.LocalEndpoint).Port;
+            var port = ((IPEndPoint)v4.LocalEndpoint).Port;
             TcpListener v6 = null;
             // IPv6 loopback reuses the IPv4 port so a browser resolving localhost to ::1 still
             // reaches us; if that port can't be bound the flow goes on with IPv4 only.

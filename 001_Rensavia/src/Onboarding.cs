@@ -79,7 +79,7 @@ namespace Rensavia
                         Padding = new Thickness(10, 5, 12, 5),
                         Margin = new Thickness(0, 0, 8, 8),
                     };
-                    var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                    var sp = new StackPanel { Orientation = Orientation.Horizontal };
                     var icon = new TextBlock { FontSize = 10, Margin = new Thickness(0, 1, 7, 0),
                         VerticalAlignment = VerticalAlignment.Center };
                     icon.SetResourceReference(TextBlock.FontFamilyProperty, "Icons");
@@ -152,7 +152,7 @@ namespace Rensavia
                     dash.SetResourceReference(Shape.FillProperty, i <= at ? "Brand" : "FieldBorder");
                     dashes.Children.Add(dash);
 
-                    var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+                    var row = new StackPanel { Orientation = Orientation.Horizontal,
                         Margin = new Thickness(0, 0, 0, 18), Opacity = i == at ? 1 : 0.45 };
                     var badge = new Border
                     {
@@ -167,7 +167,7 @@ namespace Rensavia
                     {
                         Text = i < at ? "\uE73E" : (i + 1).ToString(),
                         FontSize = i < at ? 11 : 12, FontWeight = FontWeights.SemiBold,
-                        HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                        HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
                     };
                     if (i < at) num.SetResourceReference(TextBlock.FontFamilyProperty, "Icons");

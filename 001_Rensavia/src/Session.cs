@@ -1,6 +1,6 @@
 using System;
+using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Forms.Integration;
 
 namespace Rensavia
 {
@@ -20,7 +20,7 @@ namespace Rensavia
 
         private Border overlay;
         private TextBlock overlayTitle, overlayText;
-        private System.Windows.FrameworkElement content;
+        private FrameworkElement content;
 
         protected Session(MainView main, Connection conn, string user, string password)
         {
@@ -45,45 +45,45 @@ namespace Rensavia
         /// Must run before ShowView or ShowDisconnected, which dereference overlay and content. The
         /// view is added before the overlay, so the overlay sits above it in the Grid.
         /// </summary>
-        protected void SetContent(System.Windows.FrameworkElement view)
+        protected void SetContent(FrameworkElement view)
         {
             content = view;
-            overlayTitle = new TextBlock { HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                Margin = new System.Windows.Thickness(0, 0, 0, 8) };
+            overlayTitle = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(0, 0, 0, 8) };
             // Resource references rather than fixed styles let a theme change restyle the overlay
             // while it is open.
-            overlayTitle.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "Label");
-            overlayText = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap,
-                TextAlignment = System.Windows.TextAlignment.Center, MaxWidth = 460,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            overlayTitle.SetResourceReference(FrameworkElement.StyleProperty, "Label");
+            overlayText = new TextBlock { TextWrapping = TextWrapping.Wrap,
+                TextAlignment = TextAlignment.Center, MaxWidth = 460,
+                HorizontalAlignment = HorizontalAlignment.Center };
             overlayText.SetResourceReference(TextBlock.ForegroundProperty, "Body");
 
-            var reconnect = new System.Windows.Controls.Button { Content = "RECONNECT", MinWidth = 110 };
-            reconnect.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "NavActive");
+            var reconnect = new Button { Content = "RECONNECT", MinWidth = 110 };
+            reconnect.SetResourceReference(FrameworkElement.StyleProperty, "NavActive");
             // Activates this tab first so the reconnect happens in the visible session.
             reconnect.Click += delegate { main.Activate(this); main.Reconnect(this); };
-            var close = new System.Windows.Controls.Button { Content = "CLOSE TAB" };
-            close.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "NavBtn");
+            var close = new Button { Content = "CLOSE TAB" };
+            close.SetResourceReference(FrameworkElement.StyleProperty, "NavBtn");
             close.Click += delegate { main.CloseSession(this); };
-            var stack = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var stack = new StackPanel { Orientation = Orientation.Horizontal };
             // Close is added before reconnect, so reconnect sits on the right.
             stack.Children.Add(close); stack.Children.Add(reconnect);
-            var pill = new Border { CornerRadius = new System.Windows.CornerRadius(21), Padding = new System.Windows.Thickness(4),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new System.Windows.Thickness(0, 20, 0, 0), Child = stack };
+            var pill = new Border { CornerRadius = new CornerRadius(21), Padding = new Thickness(4),
+                HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 20, 0, 0), Child = stack };
             pill.SetResourceReference(Border.BackgroundProperty, "Pill");
-            var col = new System.Windows.Controls.StackPanel {
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            var col = new StackPanel {
+                VerticalAlignment = VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center };
             col.Children.Add(overlayTitle); col.Children.Add(overlayText); col.Children.Add(pill);
             // Starts collapsed; only ShowDisconnected reveals it.
-            overlay = new Border { Child = col, Visibility = System.Windows.Visibility.Collapsed };
+            overlay = new Border { Child = col, Visibility = Visibility.Collapsed };
             Root.Children.Add(view); Root.Children.Add(overlay);
         }
 
         protected void ShowView()
         {
-            overlay.Visibility = System.Windows.Visibility.Collapsed;
-            content.Visibility = System.Windows.Visibility.Visible;
+            overlay.Visibility = Visibility.Collapsed;
+            content.Visibility = Visibility.Visible;
         }
 
         protected void ShowDisconnected(string title, string text)
@@ -94,8 +94,8 @@ namespace Rensavia
             overlayTitle.Text = title.ToUpperInvariant();
             overlayText.Text = Conn.Display + " (" + Conn.Address + ")\n\n" + text;
             // The view is collapsed rather than covered, so only the overlay is shown.
-            content.Visibility = System.Windows.Visibility.Collapsed;
-            overlay.Visibility = System.Windows.Visibility.Visible;
+            content.Visibility = Visibility.Collapsed;
+            overlay.Visibility = Visibility.Visible;
             main.SetStatus(Conn.Display + ": " + title.ToLowerInvariant());
             main.SessionChanged(this);
         }

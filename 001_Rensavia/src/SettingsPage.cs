@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -332,7 +333,7 @@ namespace Rensavia
             if (first.Length == 0) { msg.Text = "Enter your first name."; return; }
             if (last.Length == 0) { msg.Text = "Enter your last name."; return; }
             // An empty username fails here too, since All is true on an empty string.
-            if (user.Length == 0 || !System.Linq.Enumerable.All(user, ch => char.IsLetterOrDigit(ch) || ch == '.' || ch == '_' || ch == '-'))
+            if (user.Length == 0 || !user.All(ch => char.IsLetterOrDigit(ch) || ch == '.' || ch == '_' || ch == '-'))
             { msg.Text = "A username can only have letters, digits and . _ -"; return; }
 
             var profile = Profile.Load() ?? new Profile();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using System.Web.Script.Serialization;
@@ -31,7 +32,7 @@ namespace Rensavia {
         /// Shared by every session, so the loader folder is set and the environment created only
         /// once per process.
         /// </summary>
-        static System.Threading.Tasks.Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> env;
+        static Task<CoreWebView2Environment> env;
 
         readonly WebView2 web;
         ConPty pty;
@@ -62,14 +63,14 @@ namespace Rensavia {
         /// The first call sets the cached task, and later calls reuse the same task, even one that
         /// already failed.
         /// </summary>
-        static System.Threading.Tasks.Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> Env() {
+        static Task<CoreWebView2Environment> Env() {
             if (env == null) {
                 // The loader folder must be set before CreateAsync, which needs the unpacked files
                 // in Paths.Lib.
                 Libs.Unpack();
-                Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(Paths.Lib);
-                env = Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Paths.WebView,
-                    new Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions());
+                CoreWebView2Environment.SetLoaderDllFolderPath(Paths.Lib);
+                env = CoreWebView2Environment.CreateAsync(null, Paths.WebView,
+                    new CoreWebView2EnvironmentOptions());
             }
             return env;
         }
@@ -90,12 +91,12 @@ namespace Rensavia {
             } catch (Exception ex) {
                 Log.Write("SSH start " + Conn.Address + ": " + ex);
                 ShowDisconnected("Could not start the terminal",
-                    ex.Message + (ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException
+                    ex.Message + (ex is WebView2RuntimeNotFoundException
                         ? "\n\nInstall the Microsoft Edge WebView2 Runtime." : ""));
             }
         }
 
-        async System.Threading.Tasks.Task InitWebView() {
+        async Task InitWebView() {
             await web.EnsureCoreWebView2Async(await Env());
             var core = web.CoreWebView2;
             var st = core.Settings;
@@ -106,7 +107,7 @@ namespace Rensavia {
             // Serves term.html and its scripts from Paths.Lib under a fixed https host, and Deny
             // keeps other origins from loading those files.
             core.SetVirtualHostNameToFolderMapping(HostName, Paths.Lib,
-                Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Deny);
+                CoreWebView2HostResourceAccessKind.Deny);
             // Keeps the control on the virtual host, and any navigation elsewhere is cancelled.
             core.NavigationStarting += (o, e) => { if (!e.Uri.StartsWith("https://" + HostName + "/")) e.Cancel = true; };
             core.NewWindowRequested += (o, e) => e.Handled = true;
@@ -114,7 +115,7 @@ namespace Rensavia {
             core.Navigate("https://" + HostName + "/term.html");
         }
 
-        void OnMessage(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e) {
+        void OnMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
             // Ignores messages from any document other than the mapped terminal page.
             if (!e.Source.StartsWith("https://" + HostName + "/")) return;
             Dictionary<string, object> m;

@@ -60,9 +60,9 @@ namespace Rensavia
                     {
                         if (s != null)
                         {
-                            var dec = new System.Windows.Media.Imaging.IconBitmapDecoder(s,
-                                System.Windows.Media.Imaging.BitmapCreateOptions.None,
-                                System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                            var dec = new IconBitmapDecoder(s,
+                                BitmapCreateOptions.None,
+                                BitmapCacheOption.OnLoad);
                             // The largest frame is kept; it is cached only after a successful
                             // decode, so a failure retries on the next read.
                             icon = dec.Frames.OrderByDescending(f => f.PixelWidth).First();
