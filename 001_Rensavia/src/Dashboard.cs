@@ -201,7 +201,7 @@ namespace Rensavia
             splitLabels.Children.Clear();
             splitLabels.ColumnDefinitions.Clear();
             // With no connections, the bar and labels are left empty. This also avoids dividing by
-            // a zero total on line 213.
+            // a zero total in the percentages below.
             if (conns.Count == 0) return;
             // Connections with an empty group are bucketed under the literal name "No folder".
             // Other connections are grouped by their top-level segment, ignoring case. The biggest
