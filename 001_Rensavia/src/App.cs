@@ -72,7 +72,7 @@ namespace Rensavia
                 app.ShutdownMode = ShutdownMode.OnMainWindowClose;
                 return app.Run(mainWindow.Window);
             }
-            catch (Exception exW) { Log.Write("Startup: " + exW); MessageBox.Show(exW.ToString(), "RENSAVIA failed to start", MessageBoxButton.OK, MessageBoxImage.Error); return 1; }
+            catch (Exception ex) { Log.Write("Startup: " + ex); MessageBox.Show(ex.ToString(), "RENSAVIA failed to start", MessageBoxButton.OK, MessageBoxImage.Error); return 1; }
         }
     }
 }
