@@ -1,16 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using System.Windows.Shell;
 using System.Windows.Threading;
-using Microsoft.Win32;
 
 namespace Rensavia {
     // ----- RDP through the hosted ActiveX control, with credentials and gateway settings -----

@@ -1,7 +1,3 @@
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using Microsoft.Web.WebView2.Core;
-
 namespace Rensavia {
     /// <summary>
     /// Result of a sign-in, where the string fields are empty rather than null when not filled in.
