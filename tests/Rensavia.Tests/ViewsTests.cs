@@ -28,7 +28,7 @@ namespace Rensavia.Tests
 
             // Setup.exe carries the same views, its own window and the app it installs.
             string dir = Path.GetDirectoryName(new System.Uri(app.CodeBase).LocalPath);
-            var setup = Assembly.LoadFile(Path.GetFullPath(Path.Combine(dir, "../../../../../002_Rensavia/bin", Path.GetFileName(Path.GetDirectoryName(dir)), "net48/Setup.exe")));
+            var setup = Assembly.LoadFile(Path.GetFullPath(Path.Combine(dir, "../../../../../Setup/bin", Path.GetFileName(Path.GetDirectoryName(dir)), "net48/Setup.exe")));
             Assert.Equal("Window", RootOf(setup, "Setup.xaml"));
             Assert.Equal("ResourceDictionary", RootOf(setup, "Styles.xaml"));
             Assert.NotNull(setup.GetManifestResourceStream("payload.exe"));
