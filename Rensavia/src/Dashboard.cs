@@ -553,9 +553,8 @@ namespace Rensavia
         void BuildActivity()
         {
             activityList.Children.Clear();
-            var all = Activity.All;
             // Takes the last five entries of Activity.All, in reverse order.
-            var events = all.AsEnumerable().Reverse().Take(5).ToList();
+            var events = Activity.All.AsEnumerable().Reverse().Take(5).ToList();
             if (events.Count == 0)
             {
                 var none = Text("No activity on this PC yet.", 11.5, "Muted", FontWeights.Normal);

@@ -52,7 +52,7 @@ namespace Rensavia
             bool usePin = !verifyOnly && !AppLock.PinBlocked;
             bool busy = false;
 
-            string first = p.FirstName.Length > 0 ? p.FirstName : "";
+            string first = p.FirstName;
             lblTitle.Text = verifyOnly ? "Confirm it's you" : "Welcome back" + (first.Length > 0 ? ", " + first : "");
             if (verifyOnly) { kicker.Text = "RENSAVIA · SECURITY"; btnForgot.Visibility = Visibility.Collapsed; btnSwitch.Visibility = Visibility.Collapsed; }
 

@@ -248,7 +248,7 @@ namespace Rensavia
             box.Children.Clear();
             // The swatch whose hex matches the current accent, ignoring case, gets the 2-pixel
             // ring; every other swatch gets none.
-            string current = which == "Dark" ? Branding.AccentHex("Dark") : Branding.AccentHex("Light");
+            string current = Branding.AccentHex(which);
             foreach (string hex in Palette)
             {
                 bool picked = string.Equals(hex, current, StringComparison.OrdinalIgnoreCase);
