@@ -73,7 +73,7 @@ namespace Rensavia
             {
                 // Clipboard access can throw when another process holds the clipboard; the copy is
                 // skipped silently then.
-                try { Clipboard.SetText("http://localhost"); SsoMessage("Copied http://localhost", false); } catch { }
+                try { Clipboard.SetText(MicrosoftSignIn.RedirectUri); SsoMessage("Copied http://localhost", false); } catch { }
             };
         }
 
@@ -240,7 +240,7 @@ namespace Rensavia
             F<Button>("BtnLogoDarkDefault").Visibility = Branding.HasCustomLogo("Dark") ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private static readonly string[] Palette = { "#516969", "#7FA3A3", "#2F6FED", "#4F46E5", "#7C3AED", "#C026D3", "#E11D48", "#EA580C", "#D97706", "#16A34A", "#0D9488", "#475569", "#111111" };
+        private static readonly string[] Palette = { Branding.DefaultAccentLight, Branding.DefaultAccentDark, "#2F6FED", "#4F46E5", "#7C3AED", "#C026D3", "#E11D48", "#EA580C", "#D97706", "#16A34A", "#0D9488", "#475569", "#111111" };
 
         private void BuildSwatches(string panel, string which)
         {
